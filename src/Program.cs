@@ -2,6 +2,7 @@ using Sap.HigherComponents.XPSAnalyserLib;
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security;
 
 
@@ -71,7 +72,7 @@ namespace TormeLio
                 try
                 {
                     // Analyse
-                    xps = XPSAnalyser.ExecuteXPSCommand("<Command><Name>Analyse</Name><Parameters><Filename>" + SecurityElement.Escape(args[0]) + "</Filename></Parameters></Command>");
+                    xps = Analyse(args[0]);
                     Console.WriteLine();
                     // The result file is written only after analysis succeeds, so a failed
                     // analysis leaves any existing result file untouched.
@@ -134,6 +135,14 @@ namespace TormeLio
                 Console.WriteLine("Usage : XPSAnalyser.exe fileName.xps resultFileName.xml");
                 Environment.Exit(ERROR_INVALID_PARAMETER);
             }
+        }
+
+        // Kept out of Main: the runtime loads XPSAnalyserLib when it compiles the method that calls it,
+        // and for Main that would be before the AssemblyResolve handler is added.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static string Analyse(string fileName)
+        {
+            return XPSAnalyser.ExecuteXPSCommand("<Command><Name>Analyse</Name><Parameters><Filename>" + SecurityElement.Escape(fileName) + "</Filename></Parameters></Command>");
         }
     }
 }
