@@ -27,8 +27,6 @@ namespace TormeLio
         [STAThread]
         static void Main(string[] args)
         {
-            // Only the handler subscription is inside this try; a failure while loading the
-            // library happens later, on first use, and is not caught here.
             try  // Load the embedded lib dll.
             {
                 AppDomain.CurrentDomain.AssemblyResolve += (sender, args2) =>   // Add an eventhandler that gets called when the runtime can not locate the required DLL
@@ -52,6 +50,7 @@ namespace TormeLio
                         return Assembly.Load(data); // Load the assembly directly
                     }
                 };
+                RuntimeHelpers.PrepareMethod(((Func<string, string>)Analyse).Method.MethodHandle);   // Compiling Analyse loads the library through the handler, so a failure is caught here
             }
             catch (Exception ex)
             {
