@@ -29,13 +29,13 @@ namespace TormeLio
         {
             try  // Load the embedded lib dll.
             {
-                AppDomain.CurrentDomain.AssemblyResolve += (sender, args2) =>   // Add an eventhandler that gets called when the runtime can not locate the required DLL
+                AppDomain.CurrentDomain.AssemblyResolve += (sender, resolveArgs) =>   // Add an eventhandler that gets called when the runtime can not locate the required DLL
                 {
                     String assemblyName = Assembly.GetExecutingAssembly().GetName().Name;   // Get the Consoles' assemblyname
                     // Resource names follow "<exe assembly>.lib.<simple name>.dll"; the version,
                     // culture and key parts of the requested name are dropped, so any version
                     // request maps to the single embedded copy.
-                    String resourceName = assemblyName + ".lib." + new AssemblyName(args2.Name).Name + ".dll";   // Build Embedded library filename
+                    String resourceName = assemblyName + ".lib." + new AssemblyName(resolveArgs.Name).Name + ".dll";   // Build Embedded library filename
 
                     using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))  // Load the library into a buffer
                     {
