@@ -67,15 +67,14 @@ namespace TormeLio
             }
             else if (args.Length == 2)
             {
-                string xps = string.Empty;
                 try
                 {
                     // Analyse
-                    xps = Analyse(args[0]);
+                    string result = Analyse(args[0]);
                     Console.WriteLine();
                     // The result file is written only after analysis succeeds, so a failed
                     // analysis leaves any existing result file untouched.
-                    File.WriteAllText(args[1], xps);
+                    File.WriteAllText(args[1], result);
                     Environment.Exit(ERROR_SUCCESS);
                 }
                 catch (FileNotFoundException eFNF)
